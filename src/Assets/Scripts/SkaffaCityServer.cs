@@ -9,6 +9,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 /// <summary>
 /// SkaffaCity Dedicated Server voor Headless Server Mode
@@ -565,7 +566,7 @@ public class SkaffaCityServer : MonoBehaviour
         {
             if (packet.data.ContainsKey("position"))
             {
-                var pos = packet.data["position"] as Dictionary<string, object>;
+                var pos = packet.data["position"] as JObject;
                 if (pos != null)
                 {
                     player.position = new Vector3(
@@ -578,7 +579,7 @@ public class SkaffaCityServer : MonoBehaviour
             
             if (packet.data.ContainsKey("rotation"))
             {
-                var rot = packet.data["rotation"] as Dictionary<string, object>;
+                var rot = packet.data["rotation"] as JObject;
                 if (rot != null)
                 {
                     player.rotation = new Vector3(
