@@ -35,7 +35,8 @@ sealed class ServerScene : IDisposable
         Task.Run(master.Run);
         Console.SetOut(log);
         server = Scenes.Server();
-        Set("masterServerUrl", $"http://127.0.0.1:{masterPort}");
+        typeof(SkaffaCityServer).GetField("masterServerUrl", BindingFlags.Instance | BindingFlags.NonPublic)
+            .SetValue(server, $"http://127.0.0.1:{masterPort}");
         PlayerLoop.Frame();
     }
 
@@ -49,9 +50,6 @@ sealed class ServerScene : IDisposable
     }
 
     public string Log => log.ToString();
-
-    void Set(string field, object value) =>
-        typeof(SkaffaCityServer).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(server, value);
 
     /// <summary>Runs frames until the condition holds or the time is up; says whether it holds.</summary>
     public static bool Until(Func<bool> condition, float seconds = 3f)

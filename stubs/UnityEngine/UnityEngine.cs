@@ -152,7 +152,7 @@ namespace UnityEngine
         {
             public MonoBehaviour owner;
             public IEnumerator routine;
-            public int frame = frameCount;
+            public int frame;
 
             public bool Step()
             {
