@@ -69,16 +69,21 @@ sealed class ServerScene : IDisposable
 
     public static void Send(UdpClient client, string json) => client.Send(Encoding.UTF8.GetBytes(json));
 
+    public static JObject Receive(UdpClient client)
+    {
+        IPEndPoint from = null;
+        return JObject.Parse(Encoding.UTF8.GetString(client.Receive(ref from)));
+    }
+
     /// <summary>The next packet of that type that the client gets while the frames run, or null.</summary>
     public static JObject Next(UdpClient client, string type, float seconds = 3f)
     {
         JObject found = null;
         Until(() =>
         {
-            IPEndPoint from = null;
             while (found == null && client.Available > 0)
             {
-                var packet = JObject.Parse(Encoding.UTF8.GetString(client.Receive(ref from)));
+                var packet = Receive(client);
                 if ((string)packet["type"] == type) found = packet;
             }
             return found != null;

@@ -90,12 +90,6 @@ public class ServerTests
         Assert.True(example.WaitForExit(10000));
         Assert.Equal("offline", (string)master.servers["cli"]["status"]);
         master.Stop();
-
-        static JObject Receive(UdpClient client)
-        {
-            IPEndPoint from = null;
-            return JObject.Parse(System.Text.Encoding.UTF8.GetString(client.Receive(ref from)));
-        }
     }
 
     [Fact]
