@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -73,7 +74,7 @@ public class ServerTests
         Task.Run(master.Run);
         using var example = Process.Start(new ProcessStartInfo("dotnet",
             $"Example.dll server -port {port} -serverid cli -maxplayers 8 -map Harbour -gamemode race -masterurl http://127.0.0.1:{masterPort}")
-            { RedirectStandardOutput = true, RedirectStandardError = true });
+            { RedirectStandardOutput = true, RedirectStandardError = true, Environment = { ["MASTER_SERVER_URL"] = $"http://127.0.0.1:{FreePort()}" } });
         example.BeginOutputReadLine();
         example.BeginErrorReadLine();
         Assert.True(Until(() => master.servers.ContainsKey("cli"), 20f));
@@ -129,20 +130,24 @@ public class ServerTests
     }
 
     [Fact]
-    public void A_move_shows_in_the_next_world_update()
+    public void A_move_shows_in_the_next_world_update_and_another_address_cannot_move_or_remove_the_player()
     {
         using var scene = new ServerScene();
         using var player = scene.Join("a");
-        Next(player, "WELCOME");
+        using var other = scene.Join("b");
+        Next(other, "WELCOME");
         Send(player, """{"type":"PLAYER_MOVE","playerId":"a","data":{"position":{"x":1.5,"y":2,"z":-3},"rotation":{"x":0,"y":90,"z":0}}}""");
-        JToken me = null;
-        for (int i = 0; i < 60 && (float?)me?["position"]["x"] != 1.5f; i++) me = Next(player, "WORLD_UPDATE")["data"]["players"][0];
+        Send(other, """{"type":"PLAYER_MOVE","playerId":"a","data":{"position":{"x":9,"y":9,"z":9}}}""");
+        Send(other, """{"type":"PLAYER_LEAVE","playerId":"a"}""");
+        Send(other, """{"type":"PING","playerId":"b"}""");
+        Assert.NotNull(Next(other, "PONG"));
+        var me = Next(other, "WORLD_UPDATE")["data"]["players"][0];
         Assert.Equal("""{"x":1.5,"y":2.0,"z":-3.0}""", me["position"].ToString(Formatting.None));
         Assert.Equal("""{"x":0.0,"y":90.0,"z":0.0}""", me["rotation"].ToString(Formatting.None));
     }
 
     [Fact]
-    public void An_action_is_relayed_to_the_others_and_not_back()
+    public void An_action_is_relayed_to_the_others_and_not_back_nor_from_another_address()
     {
         using var scene = new ServerScene();
         using var actor = scene.Join("a");
@@ -150,7 +155,9 @@ public class ServerTests
         Next(other, "WELCOME");
         Send(actor, """{"type":"PLAYER_ACTION","playerId":"a","data":{"action":"wave"}}""");
         Assert.Equal("wave", (string)Next(other, "PLAYER_ACTION")["data"]["action"]);
+        Send(other, """{"type":"PLAYER_ACTION","playerId":"a","data":{"action":"wave"}}""");
         Assert.Null(Next(actor, "PLAYER_ACTION", 1f));
+        Assert.Null(Next(other, "PLAYER_ACTION", 0f));
     }
 
     [Fact]
@@ -184,10 +191,11 @@ public class ServerTests
     }
 
     [Fact]
-    public void The_stats_line_comes_after_5_seconds_and_the_status_gives_live_figures()
+    public void The_stats_line_comes_after_5_seconds_and_the_status_gives_live_figures_also_out_of_focus()
     {
         using var scene = new ServerScene("SKAFFA_TICK_RATE", "20");
         using var player = scene.Join("a");
+        typeof(SkaffaCityServer).GetMethod("OnApplicationFocus", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(scene.server, new object[] { false });
         Assert.True(Until(() => scene.Log.Contains("Server Stats"), 7f));
         Assert.Contains("Server Stats - Players: 1/50", scene.Log);
         Assert.Equal(1, scene.server.GetPlayerCount());

@@ -161,7 +161,7 @@ public class SkaffaCityServer : MonoBehaviour
         // Master server URL - CRITICAL for registration
         string envMasterUrl = Environment.GetEnvironmentVariable("MASTER_SERVER_URL") ?? 
                               Environment.GetEnvironmentVariable("SKAFFA_MASTER_URL");
-        if (!string.IsNullOrEmpty(envMasterUrl))
+        if (!string.IsNullOrEmpty(envMasterUrl) && masterUrl == null)
         {
             // FORCE HTTPS
             if (envMasterUrl.StartsWith("http://"))
@@ -427,7 +427,17 @@ public class SkaffaCityServer : MonoBehaviour
             while (isRunning)
             {
                 IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                byte[] data = udpServer.Receive(ref clientEndPoint);
+                byte[] data;
+                try
+                {
+                    data = udpServer.Receive(ref clientEndPoint);
+                }
+                catch (SocketException e) when (isRunning)
+                {
+                    // A failed receive (e.g. a reset from a client that has closed) ends only that receive
+                    LogError($"Receive thread error: {e.Message}");
+                    continue;
+                }
                 
                 lock (packetQueueLock)
                 {
@@ -557,7 +567,7 @@ public class SkaffaCityServer : MonoBehaviour
     
     void HandlePlayerMove(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId)) return;
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -594,7 +604,7 @@ public class SkaffaCityServer : MonoBehaviour
     
     void HandlePlayerAction(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId)) return;
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -614,7 +624,7 @@ public class SkaffaCityServer : MonoBehaviour
     
     void HandlePlayerLeave(GamePacket packet, string clientKey)
     {
-        if (connectedPlayers.ContainsKey(packet.playerId))
+        if (connectedPlayers.ContainsKey(packet.playerId) && connectedPlayers[packet.playerId].clientKey == clientKey)
         {
             var player = connectedPlayers[packet.playerId];
             connectedPlayers.Remove(packet.playerId);
@@ -814,7 +824,7 @@ public class SkaffaCityServer : MonoBehaviour
     
     void OnApplicationFocus(bool hasFocus)
     {
-        if (!hasFocus && headlessMode)
+        if (!hasFocus && headlessMode && !Application.runInBackground)
         {
             StopServer();
         }
