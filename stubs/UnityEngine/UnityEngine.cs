@@ -51,8 +51,7 @@ namespace UnityEngine
     public static class QualitySettings
     {
         public static int vSyncCount = 1;
-        static int qualityLevel;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) => qualityLevel = index;
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { }
     }
 
     public static class AudioListener
